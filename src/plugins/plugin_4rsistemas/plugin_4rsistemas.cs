@@ -255,7 +255,7 @@ namespace plugins
             enviarLoteRpsEnvio = ConverteEnviarLoteRpsEnvio(envio);
 
             Stream stream = new MemoryStream(512000);
-            XmlSerializer serializer = new XmlSerializer(typeof(nfse_4rsistemas.EnviarLoteRpsEnvio));
+            XmlSerializer serializer = new XmlSerializer(typeof(nfse_4rsistemas.EnviarLoteRpsSincronoEnvio));
             serializer.Serialize(stream, enviarLoteRpsEnvio);
             stream.Seek(0, SeekOrigin.Begin);
             byte[] bytes = new byte[stream.Length];
