@@ -7,7 +7,7 @@ using Funcoes;
 using nfsecomum;
 using Xunit;
 
-namespace plugin_4rsistemas.Tests
+namespace testes
 {
     public class BibliotecasTestes : PastaDeTrabalho
     {
@@ -32,6 +32,7 @@ namespace plugin_4rsistemas.Tests
             XmlElement assinatura = (XmlElement)doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0];
             Assert.Equal("Pedido", assinatura.ParentNode.LocalName);
             Assert.Equal(SignedXml.XmlDsigRSASHA1Url, assinatura["SignedInfo"]["SignatureMethod"].GetAttribute("Algorithm"));
+            Assert.Equal(SignedXml.XmlDsigSHA1Url, assinatura["SignedInfo"]["Reference"]["DigestMethod"].GetAttribute("Algorithm"));
             Assert.Equal("#c1", assinatura["SignedInfo"]["Reference"].GetAttribute("URI"));
             Assert.True(Verifica(doc, assinatura));
 

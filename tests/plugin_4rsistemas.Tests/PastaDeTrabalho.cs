@@ -6,7 +6,7 @@ using Xunit;
 // Os testes trocam a pasta de trabalho do processo: rodam um de cada vez.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace plugin_4rsistemas.Tests
+namespace testes
 {
     /// <summary>
     /// Cada teste roda numa pasta de trabalho só sua, onde ficam lotes/, o log e o configurador.ini.

@@ -1,0 +1,261 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Xml;
+using System.Xml.Schema;
+using System.Xml.Serialization;
+using nfsecomum;
+using nfsetipos;
+using plugins;
+using webservice_4rsistemas;
+using Xunit;
+
+namespace testes
+{
+    /// <summary>
+    /// O plugin chamado pela IPluginSolucao, como o gerenciador faz, contra o substituto do web service
+    /// iniciado neste processo, numa porta livre de 127.0.0.1.
+    /// </summary>
+    public class PluginTestes : PastaDeTrabalho
+    {
+        private const string CNPJ = "12345678000195";
+
+        private readonly IPluginSolucao plugin = new plugin_4rsistemas();
+        private readonly ServicoNfse servico = new ServicoNfse();
+        private readonly string url;
+
+        public PluginTestes()
+        {
+            TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
+            livre.Start();
+            url = "http://127.0.0.1:" + ((IPEndPoint)livre.LocalEndpoint).Port + "/abrasf/";
+            livre.Stop();
+            servico.Inicia(url);
+        }
+
+        public override void Dispose()
+        {
+            servico.Para();
+            base.Dispose();
+        }
+
+        private static T Exemplo<T>(string nome, string ambiente = "p")
+        {
+            using (StreamReader leitor = new StreamReader(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "exemplos", nome + ".xml")))
+            {
+                T envio = (T)new XmlSerializer(typeof(T)).Deserialize(leitor);
+                typeof(T).GetField("Ambiente").SetValue(envio, ambiente);
+                return envio;
+            }
+        }
+
+        private static XmlDocument Xml(string resposta)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(resposta);
+            return doc;
+        }
+
+        private static string Primeiro(XmlDocument doc, string tag)
+        {
+            return doc.GetElementsByTagName(tag)[0]?.InnerText;
+        }
+
+        private string EnviaLote(string nome, string ambiente = "p", X509Certificate2 certificado = null)
+        {
+            string resposta = "";
+            plugin.BeltaroEnviarLoteRps(Exemplo<BeltaroEnviarLoteRpsEnvio>(nome, ambiente), url, certificado, ref resposta);
+            return resposta;
+        }
+
+        private string ConsultaLote(string ambiente)
+        {
+            string resposta = "";
+            plugin.BeltaroConsultarLoteRps(Exemplo<BeltaroConsultarLoteRpsEnvio>("consultarlote", ambiente), url, null, ref resposta);
+            return resposta;
+        }
+
+        private string Cancela(string numero)
+        {
+            BeltaroCancelarNfseEnvio envio = Exemplo<BeltaroCancelarNfseEnvio>("cancelarnfse");
+            envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = numero;
+            string resposta = "";
+            plugin.BeltaroCancelarNfse(envio, url, null, ref resposta);
+            return resposta;
+        }
+
+        [Fact]
+        public void Versao_e_RetornaURLs()
+        {
+            string versao = "", producao = "", homologacao = "";
+            plugin.Versao(ref versao);
+            plugin.RetornaURLs(ref producao, ref homologacao);
+
+            Assert.Equal("5", versao);
+            Assert.Equal("http://municipio.sistemas4r.com.br/abrasf/", producao);
+            Assert.Equal("http://municipio.sistemas4r.com.br/abrasf/", homologacao);
+        }
+
+        [Fact]
+        public void EnviarLoteRps_responde_NumeroLote_e_Protocolo_e_grava_os_lotes()
+        {
+            XmlDocument resposta = Xml(EnviaLote("lote1"));
+
+            Assert.Equal("1", Primeiro(resposta, "NumeroLote"));
+            Assert.Equal("1.A", Primeiro(resposta, "Protocolo"));
+            Assert.Equal(new[] { "1", "A", "1", "1" }, File.ReadAllLines(Path.Combine("lotes", CNPJ + ".1.A")));
+            Assert.Equal(new[] { "1", "A", "1", "1" }, File.ReadAllLines(Path.Combine("lotes", CNPJ + ".1")));
+            Assert.True(File.Exists(Path.Combine("lotes", CNPJ)));
+        }
+
+        [Fact]
+        public void EnviarLoteRpsSincrono_responde_a_NFSe_emitida()
+        {
+            string resposta = "";
+            plugin.BeltaroEnviarLoteRpsSincrono(Exemplo<BeltaroEnviarLoteRpsEnvio>("lote2"), url, null, 1, 0, ref resposta);
+
+            XmlDocument doc = Xml(resposta);
+            Assert.Equal("4", Primeiro(doc, "Situacao"));
+            Assert.Equal("1", Primeiro(doc, "Numero"));
+            Assert.Matches("^[0-9A-F]{9}$", Primeiro(doc, "CodigoVerificacao"));
+            Assert.Equal("2", doc.GetElementsByTagName("IdentificacaoRps")[0]["Numero"].InnerText);
+        }
+
+        [Fact]
+        public void ConsultarLoteRps_pelo_protocolo_traz_situacao_4_e_a_NFSe()
+        {
+            EnviaLote("lote1");
+
+            XmlDocument resposta = Xml(ConsultaLote("p"));
+
+            Assert.Equal("4", Primeiro(resposta, "Situacao"));
+            Assert.Equal("1", Primeiro(resposta, "Numero"));
+            Assert.NotEmpty(Primeiro(resposta, "CodigoVerificacao"));
+        }
+
+        [Fact]
+        public void ConsultarNfseRps_traz_a_NFSe_do_RPS()
+        {
+            EnviaLote("lote1");
+            EnviaLote("lote2");
+
+            string resposta = "";
+            plugin.BeltaroConsultarNfseRps(Exemplo<BeltaroConsultarNfseRpsEnvio>("consultarnfserps"), url, null, ref resposta);
+
+            XmlDocument doc = Xml(resposta);
+            Assert.Equal("2", Primeiro(doc, "Numero"));
+            Assert.Equal("2", doc.GetElementsByTagName("IdentificacaoRps")[0]["Numero"].InnerText);
+            Assert.Equal("12345678909", Primeiro(doc, "Cpf"));
+        }
+
+        [Fact]
+        public void ConsultarNfse_pelo_numero_traz_a_NFSe()
+        {
+            EnviaLote("lote1");
+
+            string resposta = "";
+            plugin.BeltaroConsultarNfse(Exemplo<BeltaroConsultarNfseEnvio>("consultarnfse"), url, null, ref resposta);
+
+            XmlDocument doc = Xml(resposta);
+            Assert.Equal("ConsultarNfseFaixaResposta", doc.DocumentElement.LocalName);
+            Assert.Equal("1", Primeiro(doc, "Numero"));
+            Assert.Equal("A", Primeiro(doc, "Serie"));
+        }
+
+        [Fact]
+        public void CancelarNfse_responde_RetCancelamento()
+        {
+            EnviaLote("lote1");
+
+            XmlDocument resposta = Xml(Cancela("1"));
+
+            Assert.Equal(1, resposta.GetElementsByTagName("RetCancelamento").Count);
+            Assert.Equal("1", Primeiro(resposta, "Numero"));
+            Assert.Equal("cancelamento2", ((XmlElement)resposta.GetElementsByTagName("InfPedidoCancelamento")[0]).GetAttribute("Id"));
+            Assert.NotEmpty(Primeiro(resposta, "DataHora"));
+        }
+
+        [Fact]
+        public void RPS_enviado_duas_vezes_volta_em_ListaMensagemRetorno()
+        {
+            EnviaLote("lote1");
+
+            XmlDocument resposta = Xml(EnviaLote("lote1"));
+
+            Assert.Equal(1, resposta.GetElementsByTagName("ListaMensagemRetorno").Count);
+            Assert.Equal("E10", Primeiro(resposta, "Codigo"));
+            Assert.Null(Primeiro(resposta, "Protocolo"));
+        }
+
+        [Fact]
+        public void Homologacao_fica_separada_de_producao_e_protocolo_de_RPS_desconhecido_da_situacao_3()
+        {
+            EnviaLote("lote1", "h");
+
+            XmlDocument producao = Xml(ConsultaLote("p"));
+            Assert.Equal("3", Primeiro(producao, "Situacao"));
+            Assert.Equal(1, producao.GetElementsByTagName("ListaMensagemRetorno").Count);
+            Assert.NotEmpty(Primeiro(producao, "Mensagem"));
+
+            Assert.Equal("4", Primeiro(Xml(ConsultaLote("h")), "Situacao"));
+        }
+
+        [Fact]
+        public void Cancelamento_recusado_com_e_sem_formataRespostaCancelamento()
+        {
+            XmlDocument desconhecida = Xml(Cancela("9"));
+            Assert.Equal(0, desconhecida.GetElementsByTagName("RetCancelamento").Count);
+            Assert.Equal("E78", Primeiro(desconhecida, "Codigo"));
+
+            EnviaLote("lote1");
+            Cancela("1");
+            File.WriteAllText("configurador.ini", "[" + CNPJ + "]\nformataRespostaCancelamento=sim\n");
+
+            XmlDocument jaCancelada = Xml(Cancela("1"));
+            Assert.Equal("E79", Primeiro(jaCancelada, "Codigo"));
+            Assert.Equal("Tente cancelar essa nfse novamente mais tarde para atualizar o status da nfse", Primeiro(jaCancelada, "Correcao"));
+        }
+
+        [Fact]
+        public void adicionaWSDL_sim_acrescenta_wsdl_a_URL()
+        {
+            File.WriteAllText("configurador.ini", "[" + CNPJ + "]\nadicionaWSDL=sim\n");
+
+            Assert.Equal("1.A", Primeiro(Xml(EnviaLote("lote1")), "Protocolo"));
+            Assert.Contains("URL:" + url + "arecepcionarloterpssincrono.aspx?wsdl", File.ReadAllText("nfse.log"));
+        }
+
+        [Fact]
+        public void Lote_assinado_com_certificado_e_aceito()
+        {
+            Assert.Equal("1.A", Primeiro(Xml(EnviaLote("lote1", "p", Certificado())), "Protocolo"));
+
+            string log = File.ReadAllText("nfse.log");
+            string assinado = log.Substring(log.IndexOf("ENVIO assinado"));
+            Assert.Contains("<Reference URI=\"#lote1\">", assinado);
+            Assert.Contains("</InfDeclaracaoPrestacaoServico><Signature", assinado);
+        }
+
+        [Fact]
+        public void Campo_obrigatorio_vazio_e_recusado_pelo_ValidaXML_antes_do_envio()
+        {
+            BeltaroConsultarNfseRpsEnvio envio = Exemplo<BeltaroConsultarNfseRpsEnvio>("consultarnfserps");
+            envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie = "";
+            string resposta = "";
+
+            Assert.ThrowsAny<XmlSchemaException>(() => plugin.BeltaroConsultarNfseRps(envio, url, null, ref resposta));
+            Assert.DoesNotContain("URL:", File.ReadAllText("nfse.log"));
+        }
+
+        [Fact]
+        public void retornaNumeroNfse_de_mais_de_11_digitos_fica_com_o_numero_apos_os_7_primeiros()
+        {
+            plugin_4rsistemas p = new plugin_4rsistemas();
+
+            Assert.Equal("123", p.retornaNumeroNfse("202600000000123"));
+            Assert.Equal("42", p.retornaNumeroNfse("00042"));
+        }
+    }
+}
