@@ -41,14 +41,10 @@ namespace testes
             base.Dispose();
         }
 
-        private static T Exemplo<T>(string nome, string ambiente = "p")
+        private static T Exemplo<T>(string nome)
         {
             using (StreamReader leitor = new StreamReader(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "exemplos", nome + ".xml")))
-            {
-                T envio = (T)new XmlSerializer(typeof(T)).Deserialize(leitor);
-                typeof(T).GetField("Ambiente").SetValue(envio, ambiente);
-                return envio;
-            }
+                return (T)new XmlSerializer(typeof(T)).Deserialize(leitor);
         }
 
         private static XmlDocument Xml(string resposta)
@@ -65,15 +61,19 @@ namespace testes
 
         private string EnviaLote(string nome, string ambiente = "p", X509Certificate2 certificado = null)
         {
+            BeltaroEnviarLoteRpsEnvio envio = Exemplo<BeltaroEnviarLoteRpsEnvio>(nome);
+            envio.Ambiente = ambiente;
             string resposta = "";
-            plugin.BeltaroEnviarLoteRps(Exemplo<BeltaroEnviarLoteRpsEnvio>(nome, ambiente), url, certificado, ref resposta);
+            plugin.BeltaroEnviarLoteRps(envio, url, certificado, ref resposta);
             return resposta;
         }
 
         private string ConsultaLote(string ambiente)
         {
+            BeltaroConsultarLoteRpsEnvio envio = Exemplo<BeltaroConsultarLoteRpsEnvio>("consultarlote");
+            envio.Ambiente = ambiente;
             string resposta = "";
-            plugin.BeltaroConsultarLoteRps(Exemplo<BeltaroConsultarLoteRpsEnvio>("consultarlote", ambiente), url, null, ref resposta);
+            plugin.BeltaroConsultarLoteRps(envio, url, null, ref resposta);
             return resposta;
         }
 
