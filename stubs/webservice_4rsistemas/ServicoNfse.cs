@@ -81,8 +81,9 @@ namespace webservice_4rsistemas
         private void Responde(HttpListenerContext contexto)
         {
             string pagina = contexto.Request.Url.Segments.Last().ToLowerInvariant();
-            Ambiente ambiente = pagina.StartsWith("ah") ? homologacao : producao;
-            string operacao = pagina.Substring(pagina.StartsWith("ah") ? 2 : 1).Replace(".aspx", "");
+            bool emHomologacao = pagina.StartsWith("ah");
+            Ambiente ambiente = emHomologacao ? homologacao : producao;
+            string operacao = pagina.Substring(emHomologacao ? 2 : 1).Replace(".aspx", "");
             XElement corpo;
             try
             {
@@ -121,7 +122,7 @@ namespace webservice_4rsistemas
             string prestador = lote.Element(ABRASF + "CpfCnpj").Value;
             XElement declaracao = lote.Element(ABRASF + "ListaRps").Element(ABRASF + "Rps").Element(ABRASF + "InfDeclaracaoPrestacaoServico");
             XElement identificacaoRps = declaracao.Element(ABRASF + "Rps").Element(ABRASF + "IdentificacaoRps");
-            string agora = XmlConvert.ToString(DateTime.Now, "yyyy-MM-ddTHH:mm:ss");
+            string agora = Agora();
 
             ambiente.Protocolos++;
             XElement resposta = new XElement(ABRASF + "EnviarLoteRpsSincronoResposta",
@@ -188,7 +189,7 @@ namespace webservice_4rsistemas
             XElement cancelamento = new XElement(ABRASF + "NfseCancelamento", new XAttribute("versao", "2.00"),
                 new XElement(ABRASF + "Confirmacao",
                     new XElement(pedido),
-                    new XElement(ABRASF + "DataHora", XmlConvert.ToString(DateTime.Now, "yyyy-MM-ddTHH:mm:ss"))));
+                    new XElement(ABRASF + "DataHora", Agora())));
             nota.CompNfse.Add(cancelamento);
 
             return new XElement(ABRASF + "CancelarNfseResposta", new XElement(ABRASF + "RetCancelamento", new XElement(cancelamento)));
@@ -200,6 +201,11 @@ namespace webservice_4rsistemas
                 && MesmoNumero(n.NumeroRps, identificacaoRps.Element(ABRASF + "Numero").Value)
                 && n.SerieRps == identificacaoRps.Element(ABRASF + "Serie").Value
                 && n.TipoRps == identificacaoRps.Element(ABRASF + "Tipo").Value);
+        }
+
+        private static string Agora()
+        {
+            return XmlConvert.ToString(DateTime.Now, "yyyy-MM-ddTHH:mm:ss");
         }
 
         // Números comparados pelo valor: "015" é "15".
