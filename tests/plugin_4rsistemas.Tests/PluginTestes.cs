@@ -148,6 +148,8 @@ namespace testes
             Assert.Equal("2", Primeiro(doc, "Numero"));
             Assert.Equal("2", doc.GetElementsByTagName("IdentificacaoRps")[0]["Numero"].InnerText);
             Assert.Equal("12345678909", Primeiro(doc, "Cpf"));
+            Assert.Equal("12.25", doc.GetElementsByTagName("Servico")[0]["Valores"]["ValorIss"].InnerText);
+            Assert.Equal("1", Primeiro(doc, "ResponsavelRetencao"));
         }
 
         [Fact]
