@@ -1,7 +1,8 @@
 // Substituto (stand-in) do web service ABRASF da 4R Sistemas, para rodar o plugin aqui, onde o
-// serviço do município não é alcançável. Fala o SOAP dos proxies do plugin (Execute com o XML em
-// texto) e faz o trabalho do serviço: emite, consulta e cancela NFS-e, guardadas em memória
-// enquanto roda, com produção (a*.aspx) e homologação (ah*.aspx) separadas.
+// serviço do município não é alcançável. Fala o SOAP dos serviços (namespace Abrasf2: o XML do
+// pedido em texto em Execute/Entrada, o da resposta em ExecuteResponse/Resposta) e faz o trabalho
+// do serviço: emite, consulta e cancela NFS-e, guardadas em memória enquanto roda, com produção
+// (a*.aspx) e homologação (ah*.aspx) separadas.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,7 +19,7 @@ namespace webservice_4rsistemas
     {
         private static readonly XNamespace ABRASF = "http://www.abrasf.org.br/nfse.xsd";
         private static readonly XNamespace SOAP = "http://schemas.xmlsoap.org/soap/envelope/";
-        private static readonly XNamespace TEMPURI = "http://tempuri.org/";
+        private static readonly XNamespace ABRASF2 = "Abrasf2";
 
         // Códigos IBGE das UFs: os dois primeiros dígitos do código do município.
         private static readonly string[] UFS = { "11RO", "12AC", "13AM", "14RR", "15PA", "16AP", "17TO", "21MA", "22PI", "23CE", "24RN", "25PB", "26PE", "27AL", "28SE", "29BA", "31MG", "32ES", "33RJ", "35SP", "41PR", "42SC", "43RS", "50MS", "51MT", "52GO", "53DF" };
@@ -87,21 +88,27 @@ namespace webservice_4rsistemas
             XElement corpo;
             try
             {
+                // Contrato dos serviços: (h)<Servico>.Execute/Entrada e (h)<Servico>.ExecuteResponse/Resposta, no namespace Abrasf2.
+                string servico = new[] { "RecepcionarLoteRpsSincrono", "ConsultarNfsePorRps", "CancelarNfse" }.FirstOrDefault(s => s.ToLowerInvariant() == operacao);
+                if (servico == null)
+                    throw new ArgumentException("Serviço desconhecido: " + pagina);
+                servico = (emHomologacao ? "h" : "") + servico;
+
                 XDocument soap = XDocument.Load(contexto.Request.InputStream);
-                string texto = soap.Root.Element(SOAP + "Body").Elements().First().Elements().First().Value;
-                XElement envio = XDocument.Parse(texto.TrimStart('\uFEFF')).Root;
+                XElement entrada = soap.Root.Element(SOAP + "Body").Elements(ABRASF2 + (servico + ".Execute")).Elements(ABRASF2 + "Entrada").FirstOrDefault();
+                if (entrada == null)
+                    throw new ArgumentException("Pedido fora do contrato: esperado " + servico + ".Execute/Entrada no namespace Abrasf2.");
+                XElement envio = XDocument.Parse(entrada.Value.TrimStart('\uFEFF')).Root;
 
                 XElement resposta;
-                if (operacao == "recepcionarloterpssincrono")
+                if (servico.EndsWith("RecepcionarLoteRpsSincrono"))
                     resposta = RecepcionarLoteRpsSincrono(ambiente, envio);
-                else if (operacao == "consultarnfseporrps")
+                else if (servico.EndsWith("ConsultarNfsePorRps"))
                     resposta = ConsultarNfsePorRps(ambiente, envio);
-                else if (operacao == "cancelarnfse")
-                    resposta = CancelarNfse(ambiente, envio);
                 else
-                    throw new ArgumentException("Serviço desconhecido: " + pagina);
+                    resposta = CancelarNfse(ambiente, envio);
 
-                corpo = new XElement(TEMPURI + "ExecuteResponse", new XElement(TEMPURI + "ExecuteResult", resposta.ToString(SaveOptions.DisableFormatting)));
+                corpo = new XElement(ABRASF2 + (servico + ".ExecuteResponse"), new XElement(ABRASF2 + "Resposta", resposta.ToString(SaveOptions.DisableFormatting)));
             }
             catch (Exception e)
             {

@@ -1,14 +1,16 @@
 using System.Web.Services;
 using System.Web.Services.Description;
 using System.Web.Services.Protocols;
+using System.Xml.Serialization;
 
 // Proxies SOAP (referências web) dos serviços ABRASF da 4R Sistemas, como o wsdl.exe os gera:
-// Execute envia o XML do pedido como um único texto (SOAP 1.1, document/literal) e devolve o XML da resposta.
+// Execute envia o XML do pedido como um único texto em Entrada (SOAP 1.1, document/literal, namespace Abrasf2)
+// e devolve o XML da resposta, que vem em Resposta.
 
 namespace proxy_recepcionarloterpssincrono
 {
     [System.ComponentModel.DesignerCategory("code")]
-    [WebServiceBinding(Name = "RecepcionarLoteRpsSincronoSoapBinding", Namespace = "http://tempuri.org/")]
+    [WebServiceBinding(Name = "RecepcionarLoteRpsSincronoSoapBinding", Namespace = "Abrasf2")]
     public partial class RecepcionarLoteRpsSincrono : SoapHttpClientProtocol
     {
         public RecepcionarLoteRpsSincrono()
@@ -16,10 +18,11 @@ namespace proxy_recepcionarloterpssincrono
             this.Url = "http://municipio.sistemas4r.com.br/abrasf/arecepcionarloterpssincrono.aspx";
         }
 
-        [SoapDocumentMethod("http://tempuri.org/Execute", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public string Execute(string xml)
+        [SoapDocumentMethod("Abrasf2action/ARECEPCIONARLOTERPSSINCRONO.Execute", RequestElementName = "RecepcionarLoteRpsSincrono.Execute", RequestNamespace = "Abrasf2", ResponseElementName = "RecepcionarLoteRpsSincrono.ExecuteResponse", ResponseNamespace = "Abrasf2", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        [return: XmlElement("Resposta")]
+        public string Execute(string Entrada)
         {
-            object[] results = this.Invoke("Execute", new object[] { xml });
+            object[] results = this.Invoke("Execute", new object[] { Entrada });
             return ((string)(results[0]));
         }
     }
@@ -28,7 +31,7 @@ namespace proxy_recepcionarloterpssincrono
 namespace proxy_arecepcionarloterpssincrono
 {
     [System.ComponentModel.DesignerCategory("code")]
-    [WebServiceBinding(Name = "hRecepcionarLoteRpsSincronoSoapBinding", Namespace = "http://tempuri.org/")]
+    [WebServiceBinding(Name = "hRecepcionarLoteRpsSincronoSoapBinding", Namespace = "Abrasf2")]
     public partial class hRecepcionarLoteRpsSincrono : SoapHttpClientProtocol
     {
         public hRecepcionarLoteRpsSincrono()
@@ -36,10 +39,11 @@ namespace proxy_arecepcionarloterpssincrono
             this.Url = "http://municipio.sistemas4r.com.br/abrasf/ahrecepcionarloterpssincrono.aspx";
         }
 
-        [SoapDocumentMethod("http://tempuri.org/Execute", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public string Execute(string xml)
+        [SoapDocumentMethod("Abrasf2action/AHRECEPCIONARLOTERPSSINCRONO.Execute", RequestElementName = "hRecepcionarLoteRpsSincrono.Execute", RequestNamespace = "Abrasf2", ResponseElementName = "hRecepcionarLoteRpsSincrono.ExecuteResponse", ResponseNamespace = "Abrasf2", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        [return: XmlElement("Resposta")]
+        public string Execute(string Entrada)
         {
-            object[] results = this.Invoke("Execute", new object[] { xml });
+            object[] results = this.Invoke("Execute", new object[] { Entrada });
             return ((string)(results[0]));
         }
     }
@@ -48,7 +52,7 @@ namespace proxy_arecepcionarloterpssincrono
 namespace proxy_consultarnfseporrps
 {
     [System.ComponentModel.DesignerCategory("code")]
-    [WebServiceBinding(Name = "ConsultarNfsePorRpsSoapBinding", Namespace = "http://tempuri.org/")]
+    [WebServiceBinding(Name = "ConsultarNfsePorRpsSoapBinding", Namespace = "Abrasf2")]
     public partial class ConsultarNfsePorRps : SoapHttpClientProtocol
     {
         public ConsultarNfsePorRps()
@@ -56,10 +60,11 @@ namespace proxy_consultarnfseporrps
             this.Url = "http://municipio.sistemas4r.com.br/abrasf/aconsultarnfseporrps.aspx";
         }
 
-        [SoapDocumentMethod("http://tempuri.org/Execute", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public string Execute(string xml)
+        [SoapDocumentMethod("Abrasf2action/ACONSULTARNFSEPORRPS.Execute", RequestElementName = "ConsultarNfsePorRps.Execute", RequestNamespace = "Abrasf2", ResponseElementName = "ConsultarNfsePorRps.ExecuteResponse", ResponseNamespace = "Abrasf2", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        [return: XmlElement("Resposta")]
+        public string Execute(string Entrada)
         {
-            object[] results = this.Invoke("Execute", new object[] { xml });
+            object[] results = this.Invoke("Execute", new object[] { Entrada });
             return ((string)(results[0]));
         }
     }
@@ -68,7 +73,7 @@ namespace proxy_consultarnfseporrps
 namespace proxy_caconsultarnfseporrps
 {
     [System.ComponentModel.DesignerCategory("code")]
-    [WebServiceBinding(Name = "hConsultarNfsePorRpsSoapBinding", Namespace = "http://tempuri.org/")]
+    [WebServiceBinding(Name = "hConsultarNfsePorRpsSoapBinding", Namespace = "Abrasf2")]
     public partial class hConsultarNfsePorRps : SoapHttpClientProtocol
     {
         public hConsultarNfsePorRps()
@@ -76,10 +81,11 @@ namespace proxy_caconsultarnfseporrps
             this.Url = "http://municipio.sistemas4r.com.br/abrasf/ahconsultarnfseporrps.aspx";
         }
 
-        [SoapDocumentMethod("http://tempuri.org/Execute", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public string Execute(string xml)
+        [SoapDocumentMethod("Abrasf2action/AHCONSULTARNFSEPORRPS.Execute", RequestElementName = "hConsultarNfsePorRps.Execute", RequestNamespace = "Abrasf2", ResponseElementName = "hConsultarNfsePorRps.ExecuteResponse", ResponseNamespace = "Abrasf2", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        [return: XmlElement("Resposta")]
+        public string Execute(string Entrada)
         {
-            object[] results = this.Invoke("Execute", new object[] { xml });
+            object[] results = this.Invoke("Execute", new object[] { Entrada });
             return ((string)(results[0]));
         }
     }
@@ -88,7 +94,7 @@ namespace proxy_caconsultarnfseporrps
 namespace proxy_cancelarnfse
 {
     [System.ComponentModel.DesignerCategory("code")]
-    [WebServiceBinding(Name = "CancelarNfseSoapBinding", Namespace = "http://tempuri.org/")]
+    [WebServiceBinding(Name = "CancelarNfseSoapBinding", Namespace = "Abrasf2")]
     public partial class CancelarNfse : SoapHttpClientProtocol
     {
         public CancelarNfse()
@@ -96,10 +102,11 @@ namespace proxy_cancelarnfse
             this.Url = "http://municipio.sistemas4r.com.br/abrasf/acancelarnfse.aspx";
         }
 
-        [SoapDocumentMethod("http://tempuri.org/Execute", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public string Execute(string xml)
+        [SoapDocumentMethod("Abrasf2action/ACANCELARNFSE.Execute", RequestElementName = "CancelarNfse.Execute", RequestNamespace = "Abrasf2", ResponseElementName = "CancelarNfse.ExecuteResponse", ResponseNamespace = "Abrasf2", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        [return: XmlElement("Resposta")]
+        public string Execute(string Entrada)
         {
-            object[] results = this.Invoke("Execute", new object[] { xml });
+            object[] results = this.Invoke("Execute", new object[] { Entrada });
             return ((string)(results[0]));
         }
     }
@@ -108,7 +115,7 @@ namespace proxy_cancelarnfse
 namespace proxy_acancelarnfse
 {
     [System.ComponentModel.DesignerCategory("code")]
-    [WebServiceBinding(Name = "hCancelarNfseSoapBinding", Namespace = "http://tempuri.org/")]
+    [WebServiceBinding(Name = "hCancelarNfseSoapBinding", Namespace = "Abrasf2")]
     public partial class hCancelarNfse : SoapHttpClientProtocol
     {
         public hCancelarNfse()
@@ -116,10 +123,11 @@ namespace proxy_acancelarnfse
             this.Url = "http://municipio.sistemas4r.com.br/abrasf/ahcancelarnfse.aspx";
         }
 
-        [SoapDocumentMethod("http://tempuri.org/Execute", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public string Execute(string xml)
+        [SoapDocumentMethod("Abrasf2action/AHCANCELARNFSE.Execute", RequestElementName = "hCancelarNfse.Execute", RequestNamespace = "Abrasf2", ResponseElementName = "hCancelarNfse.ExecuteResponse", ResponseNamespace = "Abrasf2", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        [return: XmlElement("Resposta")]
+        public string Execute(string Entrada)
         {
-            object[] results = this.Invoke("Execute", new object[] { xml });
+            object[] results = this.Invoke("Execute", new object[] { Entrada });
             return ((string)(results[0]));
         }
     }
