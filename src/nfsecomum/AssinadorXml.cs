@@ -11,10 +11,12 @@ namespace nfsecomum
     public static class AssinadorXml
     {
         /// <summary>
-        /// Assina cada elemento tag: o filho tagFilha, ou o próprio elemento quando tagFilha é nulo.
-        /// A Signature vai dentro do elemento tag quando há tagFilha, senão dentro do pai do elemento tag.
+        /// Assina cada elemento tag pelo seu atributoId. Quando há tagPai, só os elementos tag cujo pai
+        /// se chama tagPai, e a Signature vai no avô, depois do pai (o Rps dentro de
+        /// InfDeclaracaoPrestacaoServico, com a Signature no Rps de fora). Senão, todos os elementos tag,
+        /// com a Signature no pai de cada um.
         /// </summary>
-        public static void AssinaXML(X509Certificate2 certificado, string tag, string atributoId, string tagFilha, ref XmlDocument doc)
+        public static void AssinaXML(X509Certificate2 certificado, string tag, string atributoId, string tagPai, ref XmlDocument doc)
         {
             List<XmlElement> elementos = new List<XmlElement>();
             foreach (XmlElement elemento in doc.GetElementsByTagName(tag))
@@ -22,11 +24,10 @@ namespace nfsecomum
 
             foreach (XmlElement elemento in elementos)
             {
-                XmlElement assinado = tagFilha == null ? elemento : elemento[tagFilha];
-                if (assinado == null)
+                if (tagPai != null && elemento.ParentNode.Name != tagPai)
                     continue;
 
-                string id = assinado.GetAttribute(atributoId);
+                string id = elemento.GetAttribute(atributoId);
                 Reference referencia = new Reference(id == "" ? "" : "#" + id);
                 referencia.DigestMethod = SignedXml.XmlDsigSHA1Url;
                 referencia.AddTransform(new XmlDsigEnvelopedSignatureTransform());
@@ -40,7 +41,7 @@ namespace nfsecomum
                 signedXml.KeyInfo.AddClause(new KeyInfoX509Data(certificado));
                 signedXml.ComputeSignature();
 
-                XmlNode destino = tagFilha == null ? elemento.ParentNode : elemento;
+                XmlNode destino = tagPai == null ? elemento.ParentNode : elemento.ParentNode.ParentNode;
                 destino.AppendChild(doc.ImportNode(signedXml.GetXml(), true));
             }
         }

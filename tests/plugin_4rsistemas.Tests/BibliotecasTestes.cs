@@ -14,13 +14,6 @@ namespace testes
         private const string CONSULTA = "<ConsultarNfseRpsEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><IdentificacaoRps><Numero>15</Numero><Serie>{0}</Serie><Tipo>1</Tipo></IdentificacaoRps>{1}</ConsultarNfseRpsEnvio>";
         private const string PRESTADOR = "<Prestador><CpfCnpj><Cnpj>12345678000195</Cnpj></CpfCnpj><InscricaoMunicipal>12345</InscricaoMunicipal></Prestador>";
 
-        private static bool Verifica(XmlDocument doc, XmlElement assinatura)
-        {
-            SignedXml verificador = new SignedXml(doc);
-            verificador.LoadXml(assinatura);
-            return verificador.CheckSignature(Certificado(), true);
-        }
-
         [Fact]
         public void AssinaXML_gera_assinatura_que_verifica_e_deixa_de_verificar_quando_o_xml_muda()
         {
@@ -41,17 +34,17 @@ namespace testes
         }
 
         [Fact]
-        public void AssinaXML_com_tag_filha_assina_o_filho_e_pula_o_elemento_sem_ele()
+        public void AssinaXML_com_tag_pai_assina_so_o_Rps_de_dentro_pelo_Id_com_a_assinatura_no_Rps_de_fora()
         {
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml("<ListaRps xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Rps><InfDeclaracaoPrestacaoServico><Rps><Status>1</Status></Rps></InfDeclaracaoPrestacaoServico></Rps></ListaRps>");
+            doc.LoadXml("<ListaRps xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Rps><InfDeclaracaoPrestacaoServico><Rps Id=\"r1\"><Status>1</Status></Rps></InfDeclaracaoPrestacaoServico></Rps></ListaRps>");
 
             AssinadorXml.AssinaXML(Certificado(), "Rps", "Id", "InfDeclaracaoPrestacaoServico", ref doc);
 
             XmlNodeList assinaturas = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
             Assert.Equal(1, assinaturas.Count);
-            Assert.Same(doc.DocumentElement.FirstChild, assinaturas[0].ParentNode);
-            Assert.Equal("", ((XmlElement)assinaturas[0])["SignedInfo"]["Reference"].GetAttribute("URI"));
+            Assert.Same(doc.DocumentElement.FirstChild.LastChild, assinaturas[0]);
+            Assert.Equal("#r1", ((XmlElement)assinaturas[0])["SignedInfo"]["Reference"].GetAttribute("URI"));
             Assert.True(Verifica(doc, (XmlElement)assinaturas[0]));
         }
 

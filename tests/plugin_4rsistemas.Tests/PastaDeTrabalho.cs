@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Xml;
 using Xunit;
 
 // Os testes trocam a pasta de trabalho do processo: rodam um de cada vez.
@@ -29,6 +31,13 @@ namespace testes
         protected static X509Certificate2 Certificado()
         {
             return new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "teste.pfx"), "1234");
+        }
+
+        protected static bool Verifica(XmlDocument doc, XmlElement assinatura)
+        {
+            SignedXml verificador = new SignedXml(doc);
+            verificador.LoadXml(assinatura);
+            return verificador.CheckSignature(Certificado(), true);
         }
     }
 }

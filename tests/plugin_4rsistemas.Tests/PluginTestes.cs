@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
@@ -234,10 +235,12 @@ namespace testes
         {
             Assert.Equal("1.A", Primeiro(Xml(EnviaLote("lote1", "p", Certificado())), "Protocolo"));
 
-            string log = File.ReadAllText("nfse.log");
-            string assinado = log.Substring(log.IndexOf("ENVIO assinado"));
-            Assert.Contains("<Reference URI=\"#lote1\">", assinado);
-            Assert.Contains("</InfDeclaracaoPrestacaoServico><Signature", assinado);
+            string[] linhas = File.ReadAllLines("nfse.log");
+            XmlDocument enviado = Xml(linhas[Array.FindIndex(linhas, l => l.EndsWith("ENVIO assinado")) + 1]);
+            XmlNodeList assinaturas = enviado.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
+            Assert.Equal(2, assinaturas.Count);
+            foreach (XmlElement assinatura in assinaturas)
+                Assert.True(Verifica(enviado, assinatura));
         }
 
         [Fact]
