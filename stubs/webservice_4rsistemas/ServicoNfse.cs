@@ -92,23 +92,23 @@ namespace webservice_4rsistemas
                 string servico = new[] { "RecepcionarLoteRpsSincrono", "ConsultarNfsePorRps", "CancelarNfse" }.FirstOrDefault(s => s.ToLowerInvariant() == operacao);
                 if (servico == null)
                     throw new ArgumentException("Serviço desconhecido: " + pagina);
-                servico = (emHomologacao ? "h" : "") + servico;
+                string elemento = (emHomologacao ? "h" : "") + servico;
 
                 XDocument soap = XDocument.Load(contexto.Request.InputStream);
-                XElement entrada = soap.Root.Element(SOAP + "Body").Elements(ABRASF2 + (servico + ".Execute")).Elements(ABRASF2 + "Entrada").FirstOrDefault();
+                XElement entrada = soap.Root.Element(SOAP + "Body").Elements(ABRASF2 + (elemento + ".Execute")).Elements(ABRASF2 + "Entrada").FirstOrDefault();
                 if (entrada == null)
-                    throw new ArgumentException("Pedido fora do contrato: esperado " + servico + ".Execute/Entrada no namespace Abrasf2.");
+                    throw new ArgumentException("Pedido fora do contrato: esperado " + elemento + ".Execute/Entrada no namespace Abrasf2.");
                 XElement envio = XDocument.Parse(entrada.Value.TrimStart('\uFEFF')).Root;
 
                 XElement resposta;
-                if (servico.EndsWith("RecepcionarLoteRpsSincrono"))
+                if (servico == "RecepcionarLoteRpsSincrono")
                     resposta = RecepcionarLoteRpsSincrono(ambiente, envio);
-                else if (servico.EndsWith("ConsultarNfsePorRps"))
+                else if (servico == "ConsultarNfsePorRps")
                     resposta = ConsultarNfsePorRps(ambiente, envio);
                 else
                     resposta = CancelarNfse(ambiente, envio);
 
-                corpo = new XElement(ABRASF2 + (servico + ".ExecuteResponse"), new XElement(ABRASF2 + "Resposta", resposta.ToString(SaveOptions.DisableFormatting)));
+                corpo = new XElement(ABRASF2 + (elemento + ".ExecuteResponse"), new XElement(ABRASF2 + "Resposta", resposta.ToString(SaveOptions.DisableFormatting)));
             }
             catch (Exception e)
             {
