@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
+using System.Text;
+using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
@@ -29,11 +32,40 @@ namespace testes
 
         public PluginTestes()
         {
+            url = UrlLivre();
+            servico.Inicia(url);
+        }
+
+        private static string UrlLivre()
+        {
             TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
             livre.Start();
-            url = "http://127.0.0.1:" + ((IPEndPoint)livre.LocalEndpoint).Port + "/abrasf/";
+            string endereco = "http://127.0.0.1:" + ((IPEndPoint)livre.LocalEndpoint).Port + "/abrasf/";
             livre.Stop();
-            servico.Inicia(url);
+            return endereco;
+        }
+
+        // No lugar do web service, responde uma vez ao envio de lote de produção com o texto dado, para as
+        // respostas que o substituto não dá.
+        private static string RespondeUmaVez(string retorno)
+        {
+            string endereco = UrlLivre();
+            HttpListener ouvinte = new HttpListener();
+            ouvinte.Prefixes.Add(endereco);
+            ouvinte.Start();
+            Task.Run(() =>
+            {
+                HttpListenerContext contexto = ouvinte.GetContext();
+                byte[] bytes = Encoding.UTF8.GetBytes("<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
+                    "<RecepcionarLoteRpsSincrono.ExecuteResponse xmlns=\"Abrasf2\"><Resposta>" + SecurityElement.Escape(retorno) + "</Resposta>" +
+                    "</RecepcionarLoteRpsSincrono.ExecuteResponse></soap:Body></soap:Envelope>");
+                contexto.Response.ContentType = "text/xml; charset=utf-8";
+                contexto.Response.ContentLength64 = bytes.Length;
+                contexto.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                contexto.Response.Close();
+                ouvinte.Close();
+            });
+            return endereco;
         }
 
         public override void Dispose()
@@ -114,14 +146,18 @@ namespace testes
         [Fact]
         public void EnviarLoteRpsSincrono_responde_a_NFSe_emitida()
         {
+            BeltaroEnviarLoteRpsEnvio envio = Exemplo<BeltaroEnviarLoteRpsEnvio>("lote2");
+            envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao = new DateTime(2026, 12, 9);
             string resposta = "";
-            plugin.BeltaroEnviarLoteRpsSincrono(Exemplo<BeltaroEnviarLoteRpsEnvio>("lote2"), url, null, 1, 0, ref resposta);
+            plugin.BeltaroEnviarLoteRpsSincrono(envio, url, null, 1, 0, ref resposta);
 
             XmlDocument doc = Xml(resposta);
             Assert.Equal("4", Primeiro(doc, "Situacao"));
             Assert.Equal("1", Primeiro(doc, "Numero"));
             Assert.Matches("^[0-9A-F]{9}$", Primeiro(doc, "CodigoVerificacao"));
             Assert.Equal("2", doc.GetElementsByTagName("IdentificacaoRps")[0]["Numero"].InnerText);
+            Assert.Equal("2026-12-09", doc.GetElementsByTagName("Rps")[0]["DataEmissao"].InnerText);
+            Assert.Equal("2026-12-10", Primeiro(doc, "Competencia"));
         }
 
         [Fact]
@@ -137,12 +173,15 @@ namespace testes
         }
 
         [Fact]
-        public void ConsultarNfseRps_traz_a_NFSe_do_RPS()
+        public void ConsultarNfseRps_traz_a_NFSe_do_RPS_ou_a_recusa_do_RPS_desconhecido()
         {
+            string resposta = "";
+            plugin.BeltaroConsultarNfseRps(Exemplo<BeltaroConsultarNfseRpsEnvio>("consultarnfserps"), url, null, ref resposta);
+            Assert.Equal("E92", Primeiro(Xml(resposta), "Codigo"));
+
             EnviaLote("lote1");
             EnviaLote("lote2");
 
-            string resposta = "";
             plugin.BeltaroConsultarNfseRps(Exemplo<BeltaroConsultarNfseRpsEnvio>("consultarnfserps"), url, null, ref resposta);
 
             XmlDocument doc = Xml(resposta);
@@ -181,15 +220,58 @@ namespace testes
         }
 
         [Fact]
-        public void RPS_enviado_duas_vezes_volta_em_ListaMensagemRetorno()
+        public void RPS_enviado_duas_vezes_volta_em_ListaMensagemRetorno_mesmo_sem_a_pasta_lotes()
         {
             EnviaLote("lote1");
+            Directory.Delete("lotes", true);
 
             XmlDocument resposta = Xml(EnviaLote("lote1"));
 
             Assert.Equal(1, resposta.GetElementsByTagName("ListaMensagemRetorno").Count);
             Assert.Equal("E10", Primeiro(resposta, "Codigo"));
             Assert.Null(Primeiro(resposta, "Protocolo"));
+        }
+
+        [Fact]
+        public void Recusa_sem_Protocolo_e_resposta_que_nao_e_XML_voltam_em_ListaMensagemRetorno_nos_dois_envios()
+        {
+            string recusa = "<EnviarLoteRpsSincronoResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno>" +
+                "<Codigo>E4</Codigo><Mensagem>Lote recusado.</Mensagem><Correcao>Confira o lote.</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsSincronoResposta>";
+            foreach (string retorno in new[] { recusa, "Erro interno do servidor" })
+            {
+                string resposta = "";
+                plugin.BeltaroEnviarLoteRps(Exemplo<BeltaroEnviarLoteRpsEnvio>("lote1"), RespondeUmaVez(retorno), null, ref resposta);
+                string respostaSincrono = "";
+                plugin.BeltaroEnviarLoteRpsSincrono(Exemplo<BeltaroEnviarLoteRpsEnvio>("lote1"), RespondeUmaVez(retorno), null, 1, 0, ref respostaSincrono);
+
+                foreach (XmlDocument doc in new[] { Xml(resposta), Xml(respostaSincrono) })
+                {
+                    Assert.Equal(1, doc.GetElementsByTagName("ListaMensagemRetorno").Count);
+                    Assert.Equal(retorno == recusa ? "E4" : null, Primeiro(doc, "Codigo"));
+                }
+            }
+        }
+
+        [Fact]
+        public void Tomador_sem_endereco_e_lote_sem_tomador_sao_enviados_e_consultados()
+        {
+            BeltaroEnviarLoteRpsEnvio semEndereco = Exemplo<BeltaroEnviarLoteRpsEnvio>("lote2");
+            semEndereco.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.Endereco = null;
+            BeltaroEnviarLoteRpsEnvio semTomador = Exemplo<BeltaroEnviarLoteRpsEnvio>("lote1");
+            semTomador.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador = null;
+            string resposta = "";
+
+            plugin.BeltaroEnviarLoteRps(semEndereco, url, null, ref resposta);
+            Assert.Equal("2.A", Primeiro(Xml(resposta), "Protocolo"));
+            plugin.BeltaroEnviarLoteRps(semTomador, url, null, ref resposta);
+            Assert.Equal("1.A", Primeiro(Xml(resposta), "Protocolo"));
+
+            BeltaroConsultarNfseRpsEnvio consulta = Exemplo<BeltaroConsultarNfseRpsEnvio>("consultarnfserps");
+            consulta.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero = "1";
+            plugin.BeltaroConsultarNfseRps(consulta, url, null, ref resposta);
+            XmlDocument doc = Xml(resposta);
+            Assert.Equal("2", Primeiro(doc, "Numero"));
+            Assert.Null(Primeiro(doc, "IdentificacaoTomador"));
         }
 
         [Fact]
@@ -206,15 +288,17 @@ namespace testes
         }
 
         [Fact]
-        public void Cancelamento_recusado_com_e_sem_formataRespostaCancelamento()
+        public void Cancelamento_recusado_com_e_sem_formataRespostaCancelamento_e_aceito_com_sim()
         {
             XmlDocument desconhecida = Xml(Cancela("9"));
             Assert.Equal(0, desconhecida.GetElementsByTagName("RetCancelamento").Count);
             Assert.Equal("E78", Primeiro(desconhecida, "Codigo"));
 
             EnviaLote("lote1");
-            Cancela("1");
             File.WriteAllText("configurador.ini", "[" + CNPJ + "]\nformataRespostaCancelamento=sim\n");
+            XmlDocument cancelada = Xml(Cancela("1"));
+            Assert.Equal("CancelarNfseResposta", cancelada.DocumentElement.LocalName);
+            Assert.Null(Primeiro(cancelada, "Codigo"));
 
             XmlDocument jaCancelada = Xml(Cancela("1"));
             Assert.Equal("E79", Primeiro(jaCancelada, "Codigo"));

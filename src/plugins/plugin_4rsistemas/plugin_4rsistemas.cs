@@ -194,6 +194,8 @@ namespace plugins
                 else
                 {
                     Log.WriteLine("Nota com erro");
+                    if (!Directory.Exists("lotes"))
+                        Directory.CreateDirectory("lotes");
                     string arquivo1 = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero).ToString() + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
                     StreamWriter sarquivo1 = new StreamWriter(CaminhoLote(arquivo1));
                     sarquivo1.WriteLine(long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
@@ -208,9 +210,10 @@ namespace plugins
                     sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
                     sarquivo1.WriteLine("0");
                     sarquivo1.Close();
-                    string xmlProt = xNumero[0].InnerText;
+                    string xmlProt = xNumero?[0]?.InnerText;
                     string protocoloRPS = (long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero)) + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
-                    retorno = retorno.Replace(xmlProt, protocoloRPS);
+                    if (xmlProt != null)
+                        retorno = retorno.Replace(xmlProt, protocoloRPS);
 
                     XmlNodeList xLista_Erro = xRetorno.GetElementsByTagName("MensagemRetorno");
                     retorno = "";
@@ -224,6 +227,8 @@ namespace plugins
             catch (Exception)
             {
                 Log.WriteLine("Nota com erro 2: catch");
+                if (!Directory.Exists("lotes"))
+                    Directory.CreateDirectory("lotes");
                 string arquivo1 = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero).ToString() + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
                 StreamWriter sarquivo1 = new StreamWriter(CaminhoLote(arquivo1));
                 sarquivo1.WriteLine(long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
@@ -231,9 +236,10 @@ namespace plugins
                 sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
                 sarquivo1.WriteLine("0");
                 sarquivo1.Close();
-                string xmlProt = xNumero[0].InnerText;
+                string xmlProt = xNumero?[0]?.InnerText;
                 string protocoloRPS = (long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero)) + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
-                retorno = retorno.Replace(xmlProt, protocoloRPS);
+                if (xmlProt != null)
+                    retorno = retorno.Replace(xmlProt, protocoloRPS);
 
                 XmlNodeList xLista_Erro = xRetorno.GetElementsByTagName("MensagemRetorno");
                 retorno = "";
@@ -380,7 +386,7 @@ namespace plugins
                     string rpsNumero = xIdentificacaoRps[0].ChildNodes[0].InnerText;
                     string rpsSerie = xIdentificacaoRps[0].ChildNodes[1].InnerText;
                     string rpsTipo = xIdentificacaoRps[0].ChildNodes[2].InnerText;
-                    string rpsDataEmissao = xInfDeclaracaoPrestacaoServico[0].ChildNodes[1].InnerText;
+                    string rpsDataEmissao = xInfDeclaracaoPrestacaoServico[0].ChildNodes[0].ChildNodes[1].InnerText;
 
                     resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse><Nfse><InfNfse>" +
                                "<Numero>" + xLista[0].InnerText + "</Numero>" +
@@ -408,6 +414,8 @@ namespace plugins
                 else
                 {
                     Log.WriteLine("Nota com erro");
+                    if (!Directory.Exists("lotes"))
+                        Directory.CreateDirectory("lotes");
                     string arquivo1 = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero).ToString() + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
                     StreamWriter sarquivo1 = new StreamWriter(CaminhoLote(arquivo1));
                     sarquivo1.WriteLine(long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
@@ -415,9 +423,10 @@ namespace plugins
                     sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
                     sarquivo1.WriteLine("0");
                     sarquivo1.Close();
-                    string xmlProt = xNumero[0].InnerText;
+                    string xmlProt = xNumero?[0]?.InnerText;
                     string protocoloRPS = (long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero)) + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
-                    retorno = retorno.Replace(xmlProt, protocoloRPS);
+                    if (xmlProt != null)
+                        retorno = retorno.Replace(xmlProt, protocoloRPS);
 
                     XmlNodeList xLista_Erro = xRetorno.GetElementsByTagName("MensagemRetorno");
                     retorno = "";
@@ -431,6 +440,8 @@ namespace plugins
             catch (Exception)
             {
                 Log.WriteLine("Nota com erro 2: catch");
+                if (!Directory.Exists("lotes"))
+                    Directory.CreateDirectory("lotes");
                 string arquivo1 = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero).ToString() + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
                 StreamWriter sarquivo1 = new StreamWriter(CaminhoLote(arquivo1));
                 sarquivo1.WriteLine(long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
@@ -438,9 +449,10 @@ namespace plugins
                 sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
                 sarquivo1.WriteLine("0");
                 sarquivo1.Close();
-                string xmlProt = xNumero[0].InnerText;
+                string xmlProt = xNumero?[0]?.InnerText;
                 string protocoloRPS = (long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero)) + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
-                retorno = retorno.Replace(xmlProt, protocoloRPS);
+                if (xmlProt != null)
+                    retorno = retorno.Replace(xmlProt, protocoloRPS);
 
                 XmlNodeList xLista_Erro = xRetorno.GetElementsByTagName("MensagemRetorno");
                 retorno = "";
@@ -750,7 +762,8 @@ namespace plugins
             XmlNodeList xDataEmissao = null;
             xDataEmissao = xRetorno.GetElementsByTagName("DataEmissao");
 
-            retorno = retorno.Replace("0000-00-00T00:00:00", xDataEmissao[0].InnerText);
+            if (xDataEmissao.Count > 0)
+                retorno = retorno.Replace("0000-00-00T00:00:00", xDataEmissao[0].InnerText);
             stream = new MemoryStream(512000);
             byte[] byteArray = Encoding.UTF8.GetBytes(retorno);
             stream.Write(byteArray, 0, byteArray.Length);
@@ -1148,7 +1161,7 @@ namespace plugins
                             destTomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (origTomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj) ? nfse_4rsistemas.ItemChoiceType.Cnpj : nfse_4rsistemas.ItemChoiceType.Cpf;
                             destTomador.IdentificacaoTomador.CpfCnpj.Item = origTomador.IdentificacaoTomador.CpfCnpj.Item;
                         }
-                        if (origTomador.Endereco.CodigoMunicipio == orig.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)
+                        if (origTomador.Endereco != null && origTomador.Endereco.CodigoMunicipio == orig.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)
                             destTomador.IdentificacaoTomador.InscricaoMunicipal = origTomador.IdentificacaoTomador.InscricaoMunicipal;
                     }
 
@@ -1674,11 +1687,14 @@ namespace plugins
                 if (origInfDecl.Tomador != null)
                 {
                     destInfDecl.Tomador = new nfsetipos.tcDadosTomador();
-                    destInfDecl.Tomador.IdentificacaoTomador = new nfsetipos.tcIdentificacaoTomador();
-                    destInfDecl.Tomador.IdentificacaoTomador.CpfCnpj = new tcCpfCnpj();
-                    destInfDecl.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (origInfDecl.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_4rsistemas.ItemChoiceType.Cnpj) ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf;
-                    destInfDecl.Tomador.IdentificacaoTomador.CpfCnpj.Item = origInfDecl.Tomador.IdentificacaoTomador.CpfCnpj.Item;
-                    destInfDecl.Tomador.IdentificacaoTomador.InscricaoMunicipal = origInfDecl.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+                    if (origInfDecl.Tomador.IdentificacaoTomador != null)
+                    {
+                        destInfDecl.Tomador.IdentificacaoTomador = new nfsetipos.tcIdentificacaoTomador();
+                        destInfDecl.Tomador.IdentificacaoTomador.CpfCnpj = new tcCpfCnpj();
+                        destInfDecl.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (origInfDecl.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_4rsistemas.ItemChoiceType.Cnpj) ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf;
+                        destInfDecl.Tomador.IdentificacaoTomador.CpfCnpj.Item = origInfDecl.Tomador.IdentificacaoTomador.CpfCnpj.Item;
+                        destInfDecl.Tomador.IdentificacaoTomador.InscricaoMunicipal = origInfDecl.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+                    }
                     destInfDecl.Tomador.RazaoSocial = origInfDecl.Tomador.RazaoSocial;
                     if (origInfDecl.Tomador.Endereco != null)
                     {
@@ -1745,7 +1761,7 @@ namespace plugins
                 nfcanc.ParentNode.RemoveChild(nfcanc);
             }
 
-            if (String.IsNullOrEmpty(corrnfcanc.InnerText))
+            if (corrnfcanc != null && String.IsNullOrEmpty(corrnfcanc.InnerText))
             {
                 corrnfcanc.InnerText = "Tente cancelar essa nfse novamente mais tarde para atualizar o status da nfse";
             }
