@@ -233,10 +233,10 @@ namespace testes
         }
 
         [Fact]
-        public void Recusa_sem_Protocolo_e_resposta_que_nao_e_XML_voltam_em_ListaMensagemRetorno_nos_dois_envios()
+        public void Recusa_sem_Protocolo_nem_Correcao_e_resposta_que_nao_e_XML_voltam_em_ListaMensagemRetorno_nos_dois_envios()
         {
             string recusa = "<EnviarLoteRpsSincronoResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno>" +
-                "<Codigo>E4</Codigo><Mensagem>Lote recusado.</Mensagem><Correcao>Confira o lote.</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsSincronoResposta>";
+                "<Codigo>E4</Codigo><Mensagem>Lote recusado.</Mensagem></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsSincronoResposta>";
             foreach (string retorno in new[] { recusa, "Erro interno do servidor" })
             {
                 string resposta = "";

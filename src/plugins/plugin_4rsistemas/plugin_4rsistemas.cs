@@ -219,7 +219,7 @@ namespace plugins
                     retorno = "";
                     foreach (XmlNode node in xLista_Erro)
                     {
-                        retorno = retorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + node.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
+                        retorno = retorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + node.ChildNodes.Item(2)?.InnerText + "</Correcao></MensagemRetorno>";
                     }
                     resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + retorno + "</ListaMensagemRetorno></EnviarLoteRpsResposta>";
                 }
@@ -245,7 +245,7 @@ namespace plugins
                 retorno = "";
                 foreach (XmlNode node in xLista_Erro)
                 {
-                    retorno = retorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + node.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
+                    retorno = retorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + node.ChildNodes.Item(2)?.InnerText + "</Correcao></MensagemRetorno>";
                 }
                 resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + retorno + "</ListaMensagemRetorno></EnviarLoteRpsResposta>";
             }
@@ -432,7 +432,7 @@ namespace plugins
                     retorno = "";
                     foreach (XmlNode node in xLista_Erro)
                     {
-                        retorno = retorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + node.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
+                        retorno = retorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + node.ChildNodes.Item(2)?.InnerText + "</Correcao></MensagemRetorno>";
                     }
                     resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + retorno + "</ListaMensagemRetorno></EnviarLoteRpsResposta>";
                 }
@@ -458,7 +458,7 @@ namespace plugins
                 retorno = "";
                 foreach (XmlNode node in xLista_Erro)
                 {
-                    retorno = retorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + node.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
+                    retorno = retorno + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" + node.ChildNodes.Item(2)?.InnerText + "</Correcao></MensagemRetorno>";
                 }
                 resposta = "<EnviarLoteRpsSincronoResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + retorno + "</ListaMensagemRetorno></EnviarLoteRpsSincronoResposta>";
             }
