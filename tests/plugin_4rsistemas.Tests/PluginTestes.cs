@@ -61,6 +61,7 @@ namespace testes
                     "</RecepcionarLoteRpsSincrono.ExecuteResponse></soap:Body></soap:Envelope>");
                 contexto.Response.ContentType = "text/xml; charset=utf-8";
                 contexto.Response.ContentLength64 = bytes.Length;
+                contexto.Response.KeepAlive = false;
                 contexto.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 contexto.Response.Close();
                 ouvinte.Close();
