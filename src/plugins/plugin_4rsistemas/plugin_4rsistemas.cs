@@ -145,20 +145,20 @@ namespace plugins
             Log.WriteLine("RESPOSTA\r\n" + retorno);
 
             XmlDocument xRetorno = new XmlDocument();
-            XmlNodeList xLista = null;
             XmlNodeList xNumero = null;
+            XmlNodeList xProtocolo = null;
             XmlNodeList xCompNfse = null;
             try
             {
                 xRetorno.LoadXml(retorno);
 
-                xNumero = xRetorno.GetElementsByTagName("Protocolo");
+                xProtocolo = xRetorno.GetElementsByTagName("Protocolo");
 
-                xLista = xRetorno.GetElementsByTagName("Numero");
+                xNumero = xRetorno.GetElementsByTagName("Numero");
 
                 xCompNfse = xRetorno.GetElementsByTagName("CompNfse");
 
-                if (xLista != null && xLista.Count > 0 && xCompNfse != null && xCompNfse.Count > 0)
+                if (xNumero != null && xNumero.Count > 0 && xCompNfse != null && xCompNfse.Count > 0)
                 {
                     Log.WriteLine("Nota efetivada");
 
@@ -169,25 +169,25 @@ namespace plugins
                     sarquivo1.WriteLine(long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
                     sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie);
                     sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
-                    sarquivo1.WriteLine(xLista[0].InnerText);
+                    sarquivo1.WriteLine(xNumero[0].InnerText);
                     sarquivo1.Close();
-                    string arquivo2 = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + xLista[0].InnerText;
+                    string arquivo2 = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + xNumero[0].InnerText;
                     sarquivo1 = new StreamWriter(CaminhoLote(arquivo2));
                     sarquivo1.WriteLine(long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
                     sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie);
                     sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
-                    sarquivo1.WriteLine(xLista[0].InnerText);
+                    sarquivo1.WriteLine(xNumero[0].InnerText);
                     sarquivo1.Close();
                     string arquivo3 = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
                     sarquivo1 = new StreamWriter(CaminhoLote(arquivo3));
                     sarquivo1.WriteLine(long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
                     sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie);
                     sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
-                    sarquivo1.WriteLine(xLista[0].InnerText);
+                    sarquivo1.WriteLine(xNumero[0].InnerText);
                     sarquivo1.Close();
 
 
-                    resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><NumeroLote>" + xLista[0].InnerText + "</NumeroLote><DataRecebimento>" + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss") + "</DataRecebimento><Protocolo>" + long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero) + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "</Protocolo></EnviarLoteRpsResposta>";
+                    resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><NumeroLote>" + xNumero[0].InnerText + "</NumeroLote><DataRecebimento>" + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss") + "</DataRecebimento><Protocolo>" + long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero) + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "</Protocolo></EnviarLoteRpsResposta>";
 
                     Log.WriteLine("RESPOSTA convertida\r\n" + resposta);
                 }
@@ -210,7 +210,7 @@ namespace plugins
                     sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
                     sarquivo1.WriteLine("0");
                     sarquivo1.Close();
-                    string xmlProt = xNumero?[0]?.InnerText;
+                    string xmlProt = xProtocolo?[0]?.InnerText;
                     string protocoloRPS = (long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero)) + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
                     if (xmlProt != null)
                         retorno = retorno.Replace(xmlProt, protocoloRPS);
@@ -236,7 +236,7 @@ namespace plugins
                 sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
                 sarquivo1.WriteLine("0");
                 sarquivo1.Close();
-                string xmlProt = xNumero?[0]?.InnerText;
+                string xmlProt = xProtocolo?[0]?.InnerText;
                 string protocoloRPS = (long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero)) + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
                 if (xmlProt != null)
                     retorno = retorno.Replace(xmlProt, protocoloRPS);
@@ -328,8 +328,8 @@ namespace plugins
             Log.WriteLine("RESPOSTA\r\n" + retorno);
 
             XmlDocument xRetorno = new XmlDocument();
-            XmlNodeList xLista = null;
             XmlNodeList xNumero = null;
+            XmlNodeList xProtocolo = null;
             XmlNodeList xCompNfse = null;
             XmlNodeList xCodigoVerificacao = null;
             XmlNodeList xDataEmissao = null;
@@ -342,9 +342,9 @@ namespace plugins
             {
                 xRetorno.LoadXml(retorno);
 
-                xNumero = xRetorno.GetElementsByTagName("Protocolo");
+                xProtocolo = xRetorno.GetElementsByTagName("Protocolo");
 
-                xLista = xRetorno.GetElementsByTagName("Numero");
+                xNumero = xRetorno.GetElementsByTagName("Numero");
 
                 xCompNfse = xRetorno.GetElementsByTagName("CompNfse");
 
@@ -362,7 +362,7 @@ namespace plugins
 
                 xInfDeclaracaoPrestacaoServico = xRetorno.GetElementsByTagName("InfDeclaracaoPrestacaoServico");
 
-                if (xLista != null && xLista.Count > 0 && xCompNfse != null && xCompNfse.Count > 0)
+                if (xNumero != null && xNumero.Count > 0 && xCompNfse != null && xCompNfse.Count > 0)
                 {
                     Log.WriteLine("Nota efetivada");
 
@@ -373,14 +373,14 @@ namespace plugins
                     sarquivo1.WriteLine(long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
                     sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie);
                     sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
-                    sarquivo1.WriteLine(xLista[0].InnerText);
+                    sarquivo1.WriteLine(xNumero[0].InnerText);
                     sarquivo1.Close();
-                    string arquivo2 = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + xLista[0].InnerText;
+                    string arquivo2 = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + xNumero[0].InnerText;
                     sarquivo1 = new StreamWriter(CaminhoLote(arquivo2));
                     sarquivo1.WriteLine(long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
                     sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie);
                     sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
-                    sarquivo1.WriteLine(xLista[0].InnerText);
+                    sarquivo1.WriteLine(xNumero[0].InnerText);
                     sarquivo1.Close();
 
                     string rpsNumero = xIdentificacaoRps[0].ChildNodes[0].InnerText;
@@ -389,7 +389,7 @@ namespace plugins
                     string rpsDataEmissao = xInfDeclaracaoPrestacaoServico[0].ChildNodes[0].ChildNodes[1].InnerText;
 
                     resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse><Nfse><InfNfse>" +
-                               "<Numero>" + xLista[0].InnerText + "</Numero>" +
+                               "<Numero>" + xNumero[0].InnerText + "</Numero>" +
                                "<CodigoVerificacao>" + xCodigoVerificacao[0].InnerText + "</CodigoVerificacao>" +
                                "<DataEmissao>" + xDataEmissao[0].InnerText + "</DataEmissao>" +
                                "<DeclaracaoPrestacaoServico>" +
@@ -423,7 +423,7 @@ namespace plugins
                     sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
                     sarquivo1.WriteLine("0");
                     sarquivo1.Close();
-                    string xmlProt = xNumero?[0]?.InnerText;
+                    string xmlProt = xProtocolo?[0]?.InnerText;
                     string protocoloRPS = (long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero)) + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
                     if (xmlProt != null)
                         retorno = retorno.Replace(xmlProt, protocoloRPS);
@@ -449,7 +449,7 @@ namespace plugins
                 sarquivo1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
                 sarquivo1.WriteLine("0");
                 sarquivo1.Close();
-                string xmlProt = xNumero?[0]?.InnerText;
+                string xmlProt = xProtocolo?[0]?.InnerText;
                 string protocoloRPS = (long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero)) + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
                 if (xmlProt != null)
                     retorno = retorno.Replace(xmlProt, protocoloRPS);
