@@ -148,6 +148,8 @@ namespace plugins
             XmlNodeList xNumero = null;
             XmlNodeList xProtocolo = null;
             XmlNodeList xCompNfse = null;
+            if (!Directory.Exists("lotes"))
+                Directory.CreateDirectory("lotes");
             try
             {
                 xRetorno.LoadXml(retorno);
@@ -162,8 +164,6 @@ namespace plugins
                 {
                     Log.WriteLine("Nota efetivada");
 
-                    if (!Directory.Exists("lotes"))
-                        Directory.CreateDirectory("lotes");
                     string arquivo1 = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero).ToString() + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
                     StreamWriter sarquivo1 = new StreamWriter(CaminhoLote(arquivo1));
                     sarquivo1.WriteLine(long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
@@ -194,8 +194,6 @@ namespace plugins
                 else
                 {
                     Log.WriteLine("Nota com erro");
-                    if (!Directory.Exists("lotes"))
-                        Directory.CreateDirectory("lotes");
                     string arquivo1 = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero).ToString() + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
                     StreamWriter sarquivo1 = new StreamWriter(CaminhoLote(arquivo1));
                     sarquivo1.WriteLine(long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
@@ -227,8 +225,6 @@ namespace plugins
             catch (Exception)
             {
                 Log.WriteLine("Nota com erro 2: catch");
-                if (!Directory.Exists("lotes"))
-                    Directory.CreateDirectory("lotes");
                 string arquivo1 = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero).ToString() + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
                 StreamWriter sarquivo1 = new StreamWriter(CaminhoLote(arquivo1));
                 sarquivo1.WriteLine(long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
@@ -338,6 +334,8 @@ namespace plugins
             XmlNodeList xOptanteSimplesNacional = null;
             XmlNodeList xIncentivo = null;
             XmlNodeList xInfDeclaracaoPrestacaoServico = null;
+            if (!Directory.Exists("lotes"))
+                Directory.CreateDirectory("lotes");
             try
             {
                 xRetorno.LoadXml(retorno);
@@ -366,8 +364,6 @@ namespace plugins
                 {
                     Log.WriteLine("Nota efetivada");
 
-                    if (!Directory.Exists("lotes"))
-                        Directory.CreateDirectory("lotes");
                     string arquivo1 = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero).ToString() + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
                     StreamWriter sarquivo1 = new StreamWriter(CaminhoLote(arquivo1));
                     sarquivo1.WriteLine(long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
@@ -414,8 +410,6 @@ namespace plugins
                 else
                 {
                     Log.WriteLine("Nota com erro");
-                    if (!Directory.Exists("lotes"))
-                        Directory.CreateDirectory("lotes");
                     string arquivo1 = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero).ToString() + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
                     StreamWriter sarquivo1 = new StreamWriter(CaminhoLote(arquivo1));
                     sarquivo1.WriteLine(long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
@@ -440,8 +434,6 @@ namespace plugins
             catch (Exception)
             {
                 Log.WriteLine("Nota com erro 2: catch");
-                if (!Directory.Exists("lotes"))
-                    Directory.CreateDirectory("lotes");
                 string arquivo1 = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero).ToString() + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
                 StreamWriter sarquivo1 = new StreamWriter(CaminhoLote(arquivo1));
                 sarquivo1.WriteLine(long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
