@@ -45,9 +45,9 @@ namespace testes
             return endereco;
         }
 
-        // No lugar do web service, responde uma vez ao envio de lote de produção com o texto dado, para as
-        // respostas que o substituto não dá.
-        private static string RespondeUmaVez(string retorno)
+        // No lugar do web service, responde uma vez ao serviço de produção dado (o envio de lote, se nenhum)
+        // com o texto dado, para as respostas que o substituto não dá.
+        private static string RespondeUmaVez(string retorno, string servico = "RecepcionarLoteRpsSincrono")
         {
             string endereco = UrlLivre();
             HttpListener ouvinte = new HttpListener();
@@ -57,8 +57,8 @@ namespace testes
             {
                 HttpListenerContext contexto = ouvinte.GetContext();
                 byte[] bytes = Encoding.UTF8.GetBytes("<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
-                    "<RecepcionarLoteRpsSincrono.ExecuteResponse xmlns=\"Abrasf2\"><Resposta>" + SecurityElement.Escape(retorno) + "</Resposta>" +
-                    "</RecepcionarLoteRpsSincrono.ExecuteResponse></soap:Body></soap:Envelope>");
+                    "<" + servico + ".ExecuteResponse xmlns=\"Abrasf2\"><Resposta>" + SecurityElement.Escape(retorno) + "</Resposta>" +
+                    "</" + servico + ".ExecuteResponse></soap:Body></soap:Envelope>");
                 contexto.Response.ContentType = "text/xml; charset=utf-8";
                 contexto.Response.ContentLength64 = bytes.Length;
                 contexto.Response.KeepAlive = false;
@@ -171,6 +171,11 @@ namespace testes
             Assert.Equal("4", Primeiro(resposta, "Situacao"));
             Assert.Equal("1", Primeiro(resposta, "Numero"));
             Assert.NotEmpty(Primeiro(resposta, "CodigoVerificacao"));
+
+            // resposta que não é XML: o erro chega ao gerenciador, e não o pedido como NFS-e
+            string semXml = "";
+            Assert.Throws<XmlException>(() => plugin.BeltaroConsultarLoteRps(Exemplo<BeltaroConsultarLoteRpsEnvio>("consultarlote"),
+                RespondeUmaVez("Erro interno do servidor", "ConsultarNfsePorRps"), null, ref semXml));
         }
 
         [Fact]
@@ -205,6 +210,11 @@ namespace testes
             Assert.Equal("ConsultarNfseFaixaResposta", doc.DocumentElement.LocalName);
             Assert.Equal("1", Primeiro(doc, "Numero"));
             Assert.Equal("A", Primeiro(doc, "Serie"));
+
+            // resposta que não é XML: o erro chega ao gerenciador, e não o pedido como NFS-e
+            string semXml = "";
+            Assert.Throws<XmlException>(() => plugin.BeltaroConsultarNfse(Exemplo<BeltaroConsultarNfseEnvio>("consultarnfse"),
+                RespondeUmaVez("Erro interno do servidor", "ConsultarNfsePorRps"), null, ref semXml));
         }
 
         [Fact]

@@ -539,7 +539,7 @@ namespace plugins
             }
             catch
             {
-
+                throw;
             }
             ConsultarLoteRpsResposta resp = new ConsultarLoteRpsResposta();
 
@@ -862,7 +862,7 @@ namespace plugins
             }
             catch
             {
-
+                throw;
             }
 
             XmlNodeList nnnumero = xmldoc.GetElementsByTagName("Numero", "*");
