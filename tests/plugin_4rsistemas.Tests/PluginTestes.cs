@@ -172,7 +172,7 @@ namespace testes
             Assert.Equal("1", Primeiro(resposta, "Numero"));
             Assert.NotEmpty(Primeiro(resposta, "CodigoVerificacao"));
 
-            // resposta que não é XML: o erro chega ao gerenciador, e não o pedido como NFS-e
+            // resposta que não é XML: o erro chega ao gerenciador, em vez de uma resposta lida do documento vazio
             string semXml = "";
             Assert.Throws<XmlException>(() => plugin.BeltaroConsultarLoteRps(Exemplo<BeltaroConsultarLoteRpsEnvio>("consultarlote"),
                 RespondeUmaVez("Erro interno do servidor", "ConsultarNfsePorRps"), null, ref semXml));
@@ -211,7 +211,7 @@ namespace testes
             Assert.Equal("1", Primeiro(doc, "Numero"));
             Assert.Equal("A", Primeiro(doc, "Serie"));
 
-            // resposta que não é XML: o erro chega ao gerenciador, e não o pedido como NFS-e
+            // resposta que não é XML: o erro chega ao gerenciador, em vez de uma resposta lida do documento vazio
             string semXml = "";
             Assert.Throws<XmlException>(() => plugin.BeltaroConsultarNfse(Exemplo<BeltaroConsultarNfseEnvio>("consultarnfse"),
                 RespondeUmaVez("Erro interno do servidor", "ConsultarNfsePorRps"), null, ref semXml));
